@@ -4,6 +4,8 @@ using MelonLoader;
 using BoneLib;
 using Il2CppSLZ.Marrow;
 
+[assembly: MelonInfo(typeof(WeaponSling.Main), "WeaponSling", "1.0.6", "ValleTro")]
+
 namespace WeaponSling
 {
     // === MAIN ===========================================================

@@ -230,7 +230,7 @@ namespace WeaponSling
                 if (!sling.Alive) continue;
                 try
                 {
-                    bool full = sling == _worn || sling.State != SlingState.Idle || sling.LastDistance < FullRateRadius;
+                    bool full = sling == _worn || sling.State != SlingState.Loose || sling.LastDistance < FullRateRadius;
                     bool collide = sling.LastDistance < WorldCollisionRadius;
                     if (full)
                     {
@@ -313,7 +313,7 @@ namespace WeaponSling
         {
             // Only the worn sling survives. Every other gun is forgotten, including rejected ones,
             // and is measured again on the next scan.
-            _body.TryCalibrate(force: true);
+            _body.TryCalibrate(log: true);
             _collidersFor = null;
             GunShape.ForgetLogged();
             _loggedRejects.Clear();
@@ -364,7 +364,7 @@ namespace WeaponSling
                 var sling = pair.Value;
                 // Worn and busy slings are never culled here. The distance is the one from the
                 // last Update.
-                if (sling == _worn || sling.State != SlingState.Idle) continue;
+                if (sling == _worn || sling.State != SlingState.Loose) continue;
                 if (sling.LastDistance > KeepRadius) _remove.Add(pair.Key);
             }
             foreach (int id in _remove) Remove(id);
