@@ -63,7 +63,12 @@ namespace WeaponSling.Tests
         {
             Load();
             var rifle = Game.Rifle("Rifle", new Vector3(1f, 0.25f, 1f));
+            // A rail under the middle of another rifle's strap, clear of the ray down from its front end.
+            var railed = Game.Rifle("Railed", new Vector3(-1f, 0.8f, 1f));
+            Game.Box(null, "Rail", new Vector3(-1f, 0.3f, 0.85f), new Vector3(0.2f, 0.6f, 0.3f));
             Run(8f);
+            var hung = Rope(SlingOf(railed));
+            Assert.All(hung.Where(p => p.z > 0.71f && p.z < 0.99f), p => Assert.True(p.y > 0.6f));
             var sling = SlingOf(rifle);
             var rope = Rope(sling);
 
@@ -90,6 +95,12 @@ namespace WeaponSling.Tests
             Assert.True(sling.Worn);
             var body = Measured();
             Assert.Equal(0f, Vector3.Distance(Rope(sling)[Sling.ShoulderIdx], body.Shoulder(true)), 3);
+
+            // The left hand takes over the trigger grip: the strap moves to the right shoulder.
+            Game.Release(Rig.Right, rifle);
+            Game.Grab(Rig.Left, rifle);
+            Run(1f);
+            Assert.Equal(0f, Vector3.Distance(Rope(sling)[Sling.ShoulderIdx], body.Shoulder(false)), 3);
         }
 
         [Fact]
@@ -188,7 +199,9 @@ namespace WeaponSling.Tests
             Assert.False(Main.AutoSling.Value);
             Assert.Contains("AutoSling = false", File.ReadAllText(MelonPreferences.FilePath));
 
+            int calibrated = Count("Calibrated to avatar");
             Menu.Find<FunctionElement>("Calibrate").Press();
+            Assert.Equal(calibrated + 1, Count("Calibrated to avatar"));
             Assert.Contains("Calibrated: body measured, guns will be re-measured.", Log);
             Assert.True(Strapped(rifle) && !Strapped(pistol));
 
