@@ -19,7 +19,7 @@ var mod = MelonMod.Load(Assembly.Load("WeaponSling"));
 var page = Page.Root.Find<Page>("WeaponSling");
 Host($"menu page '{page.ElementName}' with {page.Elements.Count} elements; hooks: grab {Hooking.OnGrabObject != null}, unload {Hooking.OnLevelUnloaded != null}, avatar {Hooking.OnSwitchAvatarPostfix != null}");
 
-Step("2. The level loads: the player, a floor and six guns");
+Step("2. The level loads: the player, a floor and five guns");
 var rig = Game.SpawnPlayer();
 Game.Floor();
 var rifle = Game.Rifle("Rifle_Carbine", new Vector3(0.6f, 1f, 0.5f));

@@ -88,6 +88,8 @@ namespace WeaponSling.Tests
             var rifle = Game.Rifle("Rifle", new Vector3(0.6f, 1f, 0.5f));
             Run(1f);
             Game.Grab(Rig.Right, rifle);
+            // Held by the handguard, so only the grabbing hand picks the shoulder.
+            Game.PutPalm(Rig.Right, rifle.transform.position + new Vector3(0f, 0f, 0.28f));
             Run(1f);
 
             var sling = SlingOf(rifle);
