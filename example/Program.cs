@@ -71,6 +71,12 @@ Host($"Slings On All Guns off: {Straps().Length} straps (on {string.Join(", ", g
 page.Find<BoolElement>("Slings On All Guns").Set(true);
 Game.Run(mod, 0.1f);
 Host($"Slings On All Guns on: {Straps().Length} straps");
+// The player switches to a broader avatar; BoneLib's hook fires and the next frame measures it.
+var bones = rig.Avatar.animator.Bones;
+bones[HumanBodyBones.LeftUpperArm].position += new Vector3(-0.07f, 0f, 0f);
+bones[HumanBodyBones.RightUpperArm].position += new Vector3(0.07f, 0f, 0f);
+Hooking.OnSwitchAvatarPostfix?.Invoke(rig.Avatar);
+Game.Frame(mod);
 page.Find<FunctionElement>("Calibrate").Press();
 Game.Run(mod, 0.1f);
 page.Find<FunctionElement>("Drop Slung Gun").Press();

@@ -85,7 +85,6 @@ namespace MelonLoader
                 catch (FormatException) { }
             }
             var entry = new MelonPreferences_Entry<T>(identifier, value);
-            Entries.RemoveAll(e => e.Identifier == identifier);
             Entries.Add(entry);
             return entry;
         }
