@@ -119,10 +119,11 @@ internal class Body
             // eased in more slowly.
             Chest = chest.position;
             Vector3 h = Vector3.ProjectOnPlane(head.forward, Vector3.up);
-            // A head looking straight up or down projects to almost nothing. Its down direction
-            // stands in only until a first facing exists.
+            // A head looking straight up or down projects to almost nothing. The top of a head
+            // looking down, or its down direction when it looks up, stands in only until a first
+            // facing exists.
             if (!_hasForward && h.sqrMagnitude < 0.0001f)
-                h = Vector3.ProjectOnPlane(-head.up, Vector3.up);
+                h = Vector3.ProjectOnPlane(head.forward.y < 0f ? head.up : -head.up, Vector3.up);
             // 0.04 is 0.2 squared. Once Forward is set, a head pitched more than about 78 degrees
             // from level leaves it alone.
             if (h.sqrMagnitude > 0.04f || (!_hasForward && h.sqrMagnitude > 0.0001f))
@@ -150,7 +151,8 @@ internal class Body
         try { avatar = BoneLib.Player.Avatar; } catch { }
         if (avatar == null) return;    // losing the avatar over a load is normal
 
-        bool changed = _avatar == null || _avatar != avatar || !UsingSkeleton;
+        bool newAvatar = _avatar == null || _avatar != avatar;
+        bool changed = newAvatar || !UsingSkeleton;
         if (!changed && !log) return;
         _avatar = avatar;
         string how;
@@ -198,6 +200,9 @@ internal class Body
             how = "no usable skeleton, sized from height";
         }
 
+        // The same avatar still without a skeleton is no new body: its facing keeps easing and
+        // nothing is logged again.
+        if (!newAvatar && !UsingSkeleton && !log) return;
         // Forward snaps to the new body's facing on the next Refresh instead of easing from the
         // old one.
         _hasForward = false;

@@ -154,7 +154,7 @@ internal class Hardware
     private float ParentScale()
     {
         Vector3 s = _gunT.lossyScale;
-        return Mathf.Max(Mathf.Abs(s.x + s.y + s.z) / 3f, 0.0001f);
+        return Mathf.Max((Mathf.Abs(s.x) + Mathf.Abs(s.y) + Mathf.Abs(s.z)) / 3f, 0.0001f);
     }
 
     // An oval ring in the local XY plane with its axis along Z: the strap passes through the ring.

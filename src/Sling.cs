@@ -455,8 +455,8 @@ namespace WeaponSling {
 
         private void MaintainJoints(Body body, List<Collider> playerColliders, float now) {
             // A joint that exceeds breakForce is removed by Unity, so its reference turns null
-            // while its target is still set. Up to three breaks rebuild the same state; the fourth
-            // unwears the gun and lets it go loose.
+            // while its target is still set. Up to three breaks in a row rebuild the same state;
+            // the fourth unwears the gun and lets it go loose.
             if ((_frontTarget != null && _frontJoint == null) || (_rearTarget != null && _rearJoint == null)) {
                 _jointBreaks++;
                 if (_jointBreaks > 3) {
@@ -469,6 +469,8 @@ namespace WeaponSling {
                 }
                 return;
             }
+            // Joints that have held for 5 s have recovered, so earlier breaks no longer count.
+            if (now - _jointSince > 5f) _jointBreaks = 0;
 
             // Ease the connection in over a moment, so releasing the gun is a
             // glide and not a snap.
