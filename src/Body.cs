@@ -196,7 +196,7 @@ internal class Body
             // A 1.76 m avatar gives 1.0. A height under 0.1 m, or one that cannot be read, gives
             // 1.
             Scale = height > 0.1f ? Mathf.Clamp(height / ReferenceHeight, 0.4f, 3f) : 1f;
-            _torsoRadius = BackSide * Scale;
+            _torsoRadius = 0.15f * Scale;
             how = "no usable skeleton, sized from height";
         }
 
@@ -224,21 +224,21 @@ internal class Body
             }
             catch { }
         }
-        float side = supportLeft ? -0.11f : ShoulderSide;
+        float side = supportLeft ? -ShoulderSide : ShoulderSide;
         return Chest + (Up * ShoulderUp + Right * side - Forward * 0.01f) * Scale;
     }
 
     public Vector3 BackPoint(bool supportLeft) =>
-        Chest + (-Up * BackDown + Right * (supportLeft ? BackSide : -0.15f) - Forward * BackBehind) * Scale;
+        Chest + (-Up * BackDown + Right * (supportLeft ? BackSide : -BackSide) - Forward * BackBehind) * Scale;
 
     // Where a carry hangs below and beside the chest.
     public Vector3 RearHang(bool supportLeft) =>
-        Chest + (-Up * BackBehind + Right * (supportLeft ? ShoulderUp : -0.17f) + Forward * 0.06f) * Scale;
+        Chest + (-Up * 0.12f + Right * (supportLeft ? 0.17f : -0.17f) + Forward * 0.06f) * Scale;
 
     // The closest point on the spine to a given point.
     public Vector3 TorsoClosest(Vector3 p)
     {
-        Vector3 top = Chest + Up * BackDown * Scale;
+        Vector3 top = Chest + Up * 0.1f * Scale;
         Vector3 along = -Up * 0.55f * Scale;
         // Projects onto a segment running from 0.1 above the chest to 0.55 below that, scaled, and
         // clamps to its ends.

@@ -63,7 +63,7 @@ internal class Hardware
             t.rotation = Quaternion.FromToRotation(Vector3.up, down);
             // Unity's cylinder is 1 unit across and 2 tall, so the stud is 8 mm across and 7 mm
             // tall.
-            t.localScale = new Vector3(LoopHalfHeight, 0.0035f, LoopHalfHeight) / scale;
+            t.localScale = new Vector3(0.008f, 0.0035f, 0.008f) / scale;
             var r = _stud.GetComponent<MeshRenderer>();
             if (r != null)
             {
@@ -129,7 +129,7 @@ internal class Hardware
         {
             var t = _loop.transform;
             // The ring centre sits half the ring's height plus 3 mm out from the anchor.
-            t.position = anchor + _dir * (LoopHalfHeight + 0.003f);
+            t.position = anchor + _dir * (LoopHalfHeight + StudGap);
             // The ring's height runs along the strap and its width across it.
             t.rotation = Quaternion.LookRotation(normal, -_dir);
         }
