@@ -36,16 +36,16 @@ internal static class GunShape
         // Measure against the gun's own body: the enabled solid colliders on its rigidbody, or every
         // enabled solid collider under it if none are.
         var colliders = new System.Collections.Generic.List<Collider>();
-        var byRig = new System.Collections.Generic.List<Collider>();
+        var underGun = new System.Collections.Generic.List<Collider>();
         foreach (var col in gun.GetComponentsInChildren<Collider>(false))
         {
             if (col == null || col.isTrigger || !col.enabled) continue;
-            byRig.Add(col);
+            underGun.Add(col);
             // Colliders on the gun's own rigidbody come first, so parts on other bodies under the
             // gun do not count.
             if (col.attachedRigidbody != null && col.attachedRigidbody == rb) colliders.Add(col);
         }
-        if (colliders.Count == 0) colliders = byRig;
+        if (colliders.Count == 0) colliders = underGun;
         if (colliders.Count == 0) { reason = "no colliders to measure"; return false; }
 
         Vector3 origin = muzzle.position;
@@ -63,7 +63,7 @@ internal static class GunShape
         // Cast forward along the bore from well behind the grip, on twelve lines two centimetres
         // apart towards the grip side, and keep the hit that lies furthest back.
         float back = float.MaxValue;
-        float issueOffset = 0f;
+        float backOffset = 0f;
         for (int i = -2; i <= 9; i++)
         {
             float sideStep = i * 0.02f;
@@ -74,7 +74,7 @@ internal static class GunShape
             {
                 // Distances behind the muzzle are negative, so the smallest is the furthest back.
                 float d = Vector3.Dot(hit.point - origin, fwd);
-                if (d < back) { back = d; issueOffset = sideStep; }
+                if (d < back) { back = d; backOffset = sideStep; }
             }
         }
         if (back == float.MaxValue) { reason = "could not find the back of the gun"; return false; }
@@ -97,18 +97,18 @@ internal static class GunShape
         // on the underside.
         bool backHit = Cast(colliders, rearAnchor + gripOff * 0.25f, -gripOff, 0.3f, out var rearHit);
         // Just off the surface where the cast lands; where nothing is found, an estimate below the bore.
-        const float ToroidLift = 0.004f;
+        const float SwivelLift = 0.004f;
         Vector3 rear;
-        if (backHit) rear = rearHit.point + gripOff * ToroidLift;
-        else rear = rearAnchor + gripOff * (issueOffset + 0.02f);
+        if (backHit) rear = rearHit.point + gripOff * SwivelLift;
+        else rear = rearAnchor + gripOff * (backOffset + 0.02f);
 
         // The front swivel. Walk back from a point near the muzzle looking for the underside of a
         // forearm, never behind a floor just ahead of the grip. Where there is none, an estimate
         // below the bore stands.
-        float issueFloor = gripDot + Mathf.Max(0.04f, 0.12f * length);
+        float frontFloor = gripDot + Mathf.Max(0.04f, 0.12f * length);
         // 28% of the length back from the muzzle, never behind the floor, and at least 2 cm back.
         // For a 0.9 m gun that is 0.252 m.
-        float anchor = Mathf.Min(Mathf.Max(back * 0.28f, issueFloor), -0.02f);
+        float anchor = Mathf.Min(Mathf.Max(back * 0.28f, frontFloor), -0.02f);
         Vector3 front = origin + fwd * anchor + gripOff * 0.025f;
         float frontDist = anchor;
         bool forearm = false;
@@ -116,12 +116,12 @@ internal static class GunShape
         for (int i = 0; i < 20; i++)
         {
             float d = anchor - i * 0.015f;             // walk back from the muzzle
-            if (d < issueFloor) break;                 // stop short of the grip
+            if (d < frontFloor) break;                 // stop short of the grip
             Vector3 p = origin + fwd * d;
             // Only a surface from 9 cm below the bore to 3 cm above it counts.
             if (Cast(colliders, p + gripOff * 0.09f, -gripOff, 0.12f, out var hit))
             {
-                front = hit.point + gripOff * 0.004f;
+                front = hit.point + gripOff * SwivelLift;
                 frontDist = d;
                 forearm = true;
                 break;
@@ -131,7 +131,7 @@ internal static class GunShape
 
         // The biggest renderer that draws, by the volume of its bounds; one on a LitMAS shader
         // counts ten times.
-        MeshRenderer longest = null;
+        MeshRenderer biggest = null;
         float bestScore = -1f;
         foreach (var r in gun.GetComponentsInChildren<MeshRenderer>(false))
         {
@@ -141,14 +141,14 @@ internal static class GunShape
             var size = r.bounds.size;
             float score = size.x * size.y * size.z;
             if (mat.shader.name is not null && mat.shader.name.Contains("LitMAS")) score *= 10f;
-            if (score > bestScore) { bestScore = score; longest = r; }
+            if (score > bestScore) { bestScore = score; biggest = r; }
         }
 
         pts = new SlingPoints
         {
             Front = front, Rear = rear, Side = side, Down = gripOff,
-            Muzzle = origin, Butt = origin + fwd * back + gripOff * issueOffset,
-            Length = length, Renderer = longest,
+            Muzzle = origin, Butt = origin + fwd * back + gripOff * backOffset,
+            Length = length, Renderer = biggest,
         };
 
         string name = gun.name;
