@@ -704,20 +704,20 @@ namespace WeaponSling {
             Vector3 rear = _rbT.TransformPoint(_rearLocal);
             Vector3 down = _rbT.TransformDirection(_downLocal).normalized;
             // Where the strap leaves each piece of hardware.
-            Vector3 front_end = _frontHw != null ? _frontHw.StrapEnd(_ropeReady ? _p[2] : front + down) : front;
-            Vector3 rear_end = _rearHw != null ? _rearHw.StrapEnd(_ropeReady ? _p[21] : rear + down) : rear;
+            Vector3 frontEnd = _frontHw != null ? _frontHw.StrapEnd(_ropeReady ? _p[2] : front + down) : front;
+            Vector3 rearEnd = _rearHw != null ? _rearHw.StrapEnd(_ropeReady ? _p[21] : rear + down) : rear;
             Vector3 side = _rbT.TransformDirection(_sideLocal).normalized;
 
             // The worn look eases in and out over a moment.
             bool wornNow = Worn && body.Valid && (State == SlingState.Held || State == SlingState.Hanging || State == SlingState.StrapInHand);
             _wornBlend = Mathf.MoveTowards(_wornBlend, wornNow ? 1f : 0f, dt / 0.3f);
-            UpdateRestLengths(body, dt, front_end);
+            UpdateRestLengths(body, dt, frontEnd);
 
             // The rope is rebuilt from scratch when it has no state yet, or when the front end
             // jumps more than 2 m in one step.
-            if (!_ropeReady || (front_end - _lastFront).sqrMagnitude > 4f) ResetRope(front_end, rear_end);
-            float frontMoved = (front_end - _lastFront).sqrMagnitude;
-            _lastFront = front_end;
+            if (!_ropeReady || (frontEnd - _lastFront).sqrMagnitude > 4f) ResetRope(frontEnd, rearEnd);
+            float frontMoved = (frontEnd - _lastFront).sqrMagnitude;
+            _lastFront = frontEnd;
 
             // A hanging sling stands still unless its endpoints move.
             bool settling = State == SlingState.Loose && _wornBlend <= 0f && _strapHand == null;
@@ -730,7 +730,7 @@ namespace WeaponSling {
                 // The floor ray runs every 8th frame while loose, and right after a rope reset,
                 // when _floorChecked is false.
                 if (++_floorFrame % 8 == 0 || !_floorChecked) {
-                    UpdateFloor(front_end);
+                    UpdateFloor(frontEnd);
                     _floorChecked = true;
                 }
             }
@@ -789,7 +789,7 @@ namespace WeaponSling {
             if (gi >= 0) _invMass[gi] = 0f;
 
             // Body collisions run only while the strap is worn or near the body.
-            bool useBody = body.Valid && (useWorn || body.Near(front_end) || body.Near(_p[Iterations]));
+            bool useBody = body.Valid && (useWorn || body.Near(frontEnd) || body.Near(_p[N / 2]));
             // The floor is only used while the strap is mostly loose; a worn strap is shaped by
             // the body instead.
             bool floor = !float.IsNegativeInfinity(_floorY) && _wornBlend < 0.5f;
@@ -798,8 +798,8 @@ namespace WeaponSling {
             for (int k = 0; k < Iterations; k++) {
                 // Ends and pins are written at the start of every pass, because the soft pins move
                 // their point again each pass.
-                _p[0] = front_end;
-                _p[N - 1] = rear_end;
+                _p[0] = frontEnd;
+                _p[N - 1] = rearEnd;
                 if (frontPinned) _p[ShoulderIdx] = frontTaut ? shoulderPt : Vector3.Lerp(_p[ShoulderIdx], shoulderPt, frontPin * 0.35f);
                 if (rearPinned) _p[BackIdx] = rearTaut ? backPt : Vector3.Lerp(_p[BackIdx], backPt, rearPin * 0.35f);
                 if (gi >= 0) _p[gi] = held;
@@ -833,8 +833,8 @@ namespace WeaponSling {
             }
             // Floor clamping moves every inner point, pinned or not, so the pins are asserted once
             // more after the last pass.
-            _p[0] = front_end;
-            _p[N - 1] = rear_end;
+            _p[0] = frontEnd;
+            _p[N - 1] = rearEnd;
             if (frontTaut) _p[ShoulderIdx] = shoulderPt;
             if (rearTaut) _p[BackIdx] = backPt;
             if (gi >= 0) _p[gi] = held;
@@ -1133,7 +1133,7 @@ namespace WeaponSling {
             if (look != null && _frontHw != null) _frontHw.Resize(look.Width);
             if (look != null && _rearHw != null) _rearHw.Resize(look.Width);
             // Clearing the stillness timer makes a settled strap rebuild with the new look.
-            _still = 0f; // the strap is rebuilt with the new look this frame
+            _still = 0f;
         }
 
         /// <summary>Shows or hides the strap and its buckle without tearing the sling down.</summary>
@@ -1143,7 +1143,7 @@ namespace WeaponSling {
             if (_strapRenderer != null) _strapRenderer.enabled = visible;
             if (_buckle != null) _buckle.SetActive(visible);
             // The rope is rebuilt from the gun's current position on the next step.
-            if (visible) _ropeReady = false; // the rope catches up to the gun before it draws again
+            if (visible) _ropeReady = false;
         }
 
         public void Dispose() {
