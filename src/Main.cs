@@ -8,8 +8,6 @@ using Il2CppSLZ.Marrow;
 
 namespace WeaponSling
 {
-    // === MAIN ===========================================================
-
     public class Main : MelonMod
     {
         internal static MelonLogger.Instance Log;

@@ -29,11 +29,11 @@ namespace WeaponSling
         private const float KeepRadius = 32f; // metres, idle slings beyond this are removed
         private const float FullRateRadius = 6f; // metres, inside this the strap is solved every frame
         private const float WorldCollisionRadius = 8f; // metres, inside this the strap collides with the world
+        private const int MaxSlings = 30; // slings alive at once
         /// <summary>
-        /// Caps the slings alive at once, and also the consecutive failed updates one sling may
-        /// have before it is dropped and rejected.
+        /// Consecutive failed updates one sling may have before it is dropped and rejected.
         /// </summary>
-        private const int MaxSlings = 30;
+        private const int MaxErrors = 30;
         private const float GrabRadius = 0.15f;
         /// <summary>
         /// Squeezing past GripOn presses the grip and falling below GripOff releases it. Values in
@@ -185,7 +185,7 @@ namespace WeaponSling
                     sling.Errors++;
                     // Removing the sling here also blocks its gun from being recreated by later
                     // scans.
-                    if (sling.Errors > MaxSlings)
+                    if (sling.Errors > MaxErrors)
                     {
                         _remove.Add(pair.Key);
                         _rejected.Add(pair.Key);
@@ -483,10 +483,10 @@ namespace WeaponSling
                 }
                 if (grip.PendingSince >= 0f)
                 {
-                    float held2 = now - grip.PendingSince;
-                    if (held2 >= GrabConfirm)
+                    float heldFor = now - grip.PendingSince;
+                    if (heldFor >= GrabConfirm)
                     {
-                        bool last = held2 >= GrabWindow;
+                        bool last = heldFor >= GrabWindow;
                         // The pending grab ends on success, or after the last attempt at the end
                         // of the window, whether that attempt hit or not.
                         if (TryGrabStrap(hand, last) || last)
@@ -545,7 +545,7 @@ namespace WeaponSling
         {
             Vector3 point = Sling.Palm(hand);
             Sling found = null;
-            int point2 = -1;
+            int index = -1;
             float best = float.MaxValue;
             foreach (var sling in _slings.Values)
             {
@@ -557,7 +557,7 @@ namespace WeaponSling
                 if (d < best)
                 {
                     found = sling;
-                    point2 = p;
+                    index = p;
                     best = d;
                 }
             }
@@ -581,7 +581,7 @@ namespace WeaponSling
                 }
                 return false;
             }
-            found.GrabStrap(hand, point2);
+            found.GrabStrap(hand, index);
             if (_grabLogs < 5)
             {
                 _grabLogs++;
@@ -612,7 +612,7 @@ namespace WeaponSling
             if (!_body.Valid) return;
             // The drop radius is 0.3 × body scale and is compared squared. At scale 1 a palm
             // within 0.3 of either shoulder or the chest slings the gun.
-            float limit = GripOff * _body.Scale;
+            float limit = 0.3f * _body.Scale;
             float dl = (palm - _body.Shoulder(true)).sqrMagnitude;
             float dr = (palm - _body.Shoulder(false)).sqrMagnitude;
             float dc = (palm - _body.Chest).sqrMagnitude;
